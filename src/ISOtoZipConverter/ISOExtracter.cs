@@ -133,6 +133,7 @@ namespace ISOtoZipConverter
         {
             // Correct for the ;1 in cdrom names
             if (file.EndsWith(";1")) file = file.Substring(0, file.Length - 2);
+            if (fileToCreate.EndsWith(";1")) fileToCreate = fileToCreate.Substring(0, fileToCreate.Length - 2);
             // An entry whose resolved target leaves the extract folder is reported and skipped,
             // and the remaining files are still copied.
             try

@@ -96,7 +96,8 @@ namespace ISOtoZipConverter
                 // becomes "C:/src".
                 tarArchive.RootPath = sourceFolder.Replace('\\', '/');
 
-                using (TarOutputStream tarOutputStream = new TarOutputStream(outStream, 20))
+                // Disposing tarArchive writes what it still holds and the end of the archive
+                using (tarArchive)
                 {
                     // Each folder's files are written before its subfolders are pushed, and the
                     // stack then takes the last listed subfolder first.
@@ -143,8 +144,6 @@ namespace ISOtoZipConverter
                                 return;
                         }
                     }
-                    // Reached only when the walk ends without a stop.
-                    tarOutputStream.Finish();
                 }
                 outStream.Close();
                 // Raise the finshed event when the function finshes

@@ -534,8 +534,9 @@ namespace ISOtoZipConverter
 			{
 				//Convert Temp Folder to .zip
 				zipCreater=new ZIPCreater(txtOutputFile.Text,currentOutputFolder);
-				zipCreater.Compress();
 				zipCreater.Finished +=new FinishEventHandler(compresserFinished);
+				zipCreater.ExceptionOccured+=new ExceptionOccuredHandler(extractor_ExceptionOccured);
+				zipCreater.Compress();
 				currentState=States.Converting;
 				if (txtISOImage.InvokeRequired)
 				{
@@ -548,8 +549,9 @@ namespace ISOtoZipConverter
 			else if (rdoOutputTarBall.Checked)
 			{
 				tarCreater=new TarCreater(txtOutputFile.Text,currentOutputFolder,TarCreater.Compression.Compress);
-				tarCreater.Compress();
 				tarCreater.Finished+=new FinishEventHandler(compresserFinished);
+				tarCreater.ExceptionOccured+=new ExceptionOccuredHandler(extractor_ExceptionOccured);
+				tarCreater.Compress();
 				currentState=States.Converting;
 				if (txtISOImage.InvokeRequired)
 				{
@@ -562,8 +564,9 @@ namespace ISOtoZipConverter
 			else if (rdoOutput7Zip.Checked)
 			{
 				sevenZipCreater=new SevenZipCreater(txtOutputFile.Text,currentOutputFolder);
-				sevenZipCreater.Compress();
 				sevenZipCreater.Finished+=new FinishEventHandler(compresserFinished);
+				sevenZipCreater.ExceptionOccured+=new ExceptionOccuredHandler(extractor_ExceptionOccured);
+				sevenZipCreater.Compress();
 				currentState=States.Converting;
 				if (txtISOImage.InvokeRequired)
 				{
@@ -796,7 +799,7 @@ namespace ISOtoZipConverter
 			// DateTime.Now.Ticks gives each run its own temp folder under the user's local
 			// application data, so a new job does not mix files with one that is still being
 			// deleted.
-			currentOutputFolder=Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData)+@"\"+Application.ProductName+@"\temp\"+DateTime.Now.Ticks;
+			currentOutputFolder=Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),Application.ProductName,"temp",DateTime.Now.Ticks.ToString());
 			Directory.CreateDirectory(currentOutputFolder);
 			extractor=new ISOExtracter(txtISOImage.Text,currentOutputFolder);
 			extractor.Finished += new FinishEventHandler(extractor_Finished);
