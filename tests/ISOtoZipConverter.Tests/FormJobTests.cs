@@ -20,7 +20,7 @@ namespace ISOtoZipConverter.Tests
             using (frmMain form = NewForm())
             {
                 Assert.NotNull(form.Icon);
-                Assert.Equal(1, Get<TreeView>(form, "tvISOContents").ImageList.Images.Count);
+                Assert.Single(Get<TreeView>(form, "tvISOContents").ImageList.Images);
                 Assert.Equal("http://www.vendor-site.example/", Get<LinkLabel>(form, "linkLabel1").Text);
             }
         }
