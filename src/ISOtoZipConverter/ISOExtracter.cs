@@ -142,9 +142,9 @@ namespace ISOtoZipConverter
                 if (!IsInsideFolder(extractFolder, fileToCreate))
                     throw new IOException("Entry lies outside the extract folder: " + file);
                 //opens isoFile
-                Stream isoFileStream = iso.OpenFile(file, FileMode.Open);
+                using (Stream isoFileStream = iso.OpenFile(file, FileMode.Open))
                 //creates file to save it to
-                using (Stream extractFileStream = File.OpenWrite(fileToCreate)) {
+                using (Stream extractFileStream = File.Create(fileToCreate)) {
                     CopyStream(isoFileStream, extractFileStream);//copies isoFileStream into FIleStream
                 }
             }
@@ -245,7 +245,7 @@ namespace ISOtoZipConverter
                 // true lets CDReader use Joliet names where the image has them. The image stays
                 // open until all copying ends, and Finished fires only after it is closed and only
                 // when no stop was requested.
-                using (Stream isoStream = File.Open(isoFile, FileMode.Open)) {
+                using (Stream isoStream = File.OpenRead(isoFile)) {
                     // Open the CDROM reader
                     CDReader iso = new CDReader(isoStream, true);
                     // Start the reading process

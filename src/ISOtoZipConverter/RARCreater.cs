@@ -59,7 +59,7 @@ namespace ISOtoZipConverter
                 // Output must be redirected so the loop below can read progress lines.
                 startInfo.RedirectStandardOutput = true;
 
-                Process process = Process.Start(startInfo);
+                using (Process process = Process.Start(startInfo))
 
                 try{
                     // Reading until end of stream blocks until the archiver exits, so Finished
@@ -74,7 +74,12 @@ namespace ISOtoZipConverter
                             filesAdded++;
                         }
                     }
-                    Finished(this, EventArgs.Empty);
+                    // The archive is only done when the archiver exits with 0
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                        ExceptionOccured(this, new ExceptionEventArgs(new Exception("Rar.exe exited with code " + process.ExitCode)));
+                    else
+                        Finished(this, EventArgs.Empty);
                 }
                 catch (Exception)
                 {

@@ -64,7 +64,9 @@ namespace ISOtoZipConverter
                 szc.EventSynchronization = EventSynchronizationStrategy.AlwaysSynchronous;
                 szc.Compressing += new EventHandler<ProgressEventArgs>(compressor_Compressing);
 
-                szc.CompressDirectory(sourceFolder, stream);
+                // Disposing stream closes the file after a throw or a cancel too
+                using (stream)
+                    szc.CompressDirectory(sourceFolder, stream);
                 stream.Close();
 
                 // A stopped run raises no Finished event.

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using ICSharpCode.SharpZipLib.BZip2;
+using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 
 namespace ISOtoZipConverter
@@ -90,6 +92,9 @@ namespace ISOtoZipConverter
                 // Write the Tar-file
                 // Create streem to hold the tarfile
                 Stream outStream = File.Create(targetFile);
+                // Gzip and Bzip2 pack the tar through their compressor; None and Compress write it plain
+                if (method == Compression.Gzip) outStream = new GZipOutputStream(outStream);
+                else if (method == Compression.Bzip2) outStream = new BZip2OutputStream(outStream);
                 // A block factor of 20 gives records of 20 × 512 = 10240 bytes.
                 TarArchive tarArchive = TarArchive.CreateOutputTarArchive(outStream, 20);
                 // RootPath is given with '/' separators, the form tar entry names use, so "C:\src"

@@ -18,8 +18,8 @@ namespace ISOtoZipConverter
         public event ExceptionOccuredHandler ExceptionOccured;
 
         // Track the progress
-        private int bytesAdded = 0;
-        public int BytesAdded { get => bytesAdded; set => bytesAdded = value; }
+        private long bytesAdded = 0;
+        public long BytesAdded { get => bytesAdded; set => bytesAdded = value; }
         // Source and target folders/files
         private string targetFile = null;
         private string sourceFolder = null;
@@ -102,10 +102,9 @@ namespace ISOtoZipConverter
                             if (!exiting)
                             {
                                 // Example: source "C:\src" and file "C:\src\sub\x.txt" give
-                                // "\sub\x.txt", then "sub\x.txt" after the trim. Replace is
-                                // case-sensitive and removes every match, not only the leading
-                                // one.
-                                string innerZip = file.Replace(sourceFolder, "");		// the current file
+                                // "\sub\x.txt", then "sub\x.txt" after the trim. GetFiles keeps
+                                // sourceFolder as the leading part, so only that part is cut.
+                                string innerZip = file.Substring(sourceFolder.Length);		// the current file
                                 innerZip = innerZip.TrimStart(new char[] { '\\' });		// file without "\" at the beginning
                                 ZipEntry entry = new ZipEntry(innerZip);				// create zip entry
                                 // Entries carry the packing time, not the file's own time.

@@ -395,10 +395,20 @@ namespace ISOtoZipConverter
 			string isoFile=dlgOpenISOImage.FileName;
 			txtISOImage.Text=isoFile;
 			// The default output goes next to the image under the same name with a .zip extension,
-			// which matches the Zip button that is checked at start.
+			// which the checked 7-Zip or Tar Ball button then rewrites to match.
 			string outputFile=isoFile.Substring(0,isoFile.LastIndexOf('.'))+".zip";
 			txtOutputFile.Text=outputFile;
-			populateTreeView();
+			rdoOutput7Zip_CheckedChanged(this,EventArgs.Empty);
+			rdoOutputTarBall_CheckedChanged(this,EventArgs.Empty);
+			try
+			{
+				populateTreeView();
+			}
+			catch (Exception ex)
+			{
+				// An image the reader cannot read gets the same error box as a failed conversion
+				extractor_ExceptionOccured(this,new ExceptionEventArgs(ex));
+			}
 		}
 
 		
@@ -406,7 +416,7 @@ namespace ISOtoZipConverter
 		private void populateTreeView()
 		{
 			tvISOContents.Nodes.Clear();
-			FileStream fileConnection=File.OpenRead(txtISOImage.Text);
+			using FileStream fileConnection=File.OpenRead(txtISOImage.Text);
 			// The second argument asks DiscUtils to read Joliet names where the image has them,
 			// which gives long file names and not only 8.3 ones.
 			DiscUtils.Iso9660.CDReader cdReader=new DiscUtils.Iso9660.CDReader(fileConnection,true);
@@ -474,7 +484,7 @@ namespace ISOtoZipConverter
 			
 			// The image is opened again on every expand and closed at the end, so no file handle
 			// stays open between user actions.
-			FileStream fileConnection=File.OpenRead(txtISOImage.Text);
+			using FileStream fileConnection=File.OpenRead(txtISOImage.Text);
 			DiscUtils.Iso9660.CDReader cdReader=new DiscUtils.Iso9660.CDReader(fileConnection,true);
 			
 			string[] dirs=cdReader.GetDirectories(newNode.Tag.ToString());

@@ -48,6 +48,24 @@ namespace ISOtoZipConverter.Tests
         }
 
         [Fact]
+        public void OpeningAFileThatIsNoImageShowsErrorBox()
+        {
+            string notImage = Path.Combine(NewFolder(), "notes.iso");
+            File.WriteAllText(notImage, "not an image");
+            using (frmMain form = NewForm())
+            {
+                form.Show();
+                System.Func<string> messageBox = CatchMessageBox();
+
+                OpenImage(form, notImage);
+
+                Assert.True(PumpUntil(() => messageBox() != null));
+                Assert.Equal("Error!", messageBox());
+                Assert.Empty(Get<TreeView>(form, "tvISOContents").Nodes);
+            }
+        }
+
+        [Fact]
         public void ExpandingAFolderListsItOnce()
         {
             string isoFile = MakeImage(NewFolder(), Files);
@@ -95,6 +113,11 @@ namespace ISOtoZipConverter.Tests
                 Assert.EndsWith("disc.7z", output.Text);
                 Get<RadioButton>(form, "rdoOutputZip").Checked = true;
                 Assert.EndsWith("disc.zip", output.Text);
+
+                // An image opened next keeps the checked format's extension
+                Get<RadioButton>(form, "rdoOutputTarBall").Checked = true;
+                OpenImage(form, isoFile);
+                Assert.EndsWith("disc.tar", output.Text);
             }
         }
 
@@ -122,6 +145,24 @@ namespace ISOtoZipConverter.Tests
                 Assert.Equal(new[] { "DOCS/NUMBERS.CSV", "DOCS/SUB/DEEP.MD", "NOTES.TXT", "README.TXT" }, ListFiles(archive).OrderBy(name => name));
                 Assert.Equal("keep", File.ReadAllText(Path.Combine(folder, "disc" + extension)));
                 Assert.False(Directory.Exists(tempFolder));
+            }
+        }
+
+        [Fact]
+        public void ConvertReadsAnImageThatAnotherReaderHoldsOpen()
+        {
+            string folder = NewFolder();
+            string isoFile = MakeImage(folder, Files);
+            using (frmMain form = NewForm())
+            using (new FileStream(isoFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                form.Show();
+                OpenImage(form, isoFile);
+
+                Call(form, "btnConvert_Click", form, System.EventArgs.Empty);
+
+                Assert.True(PumpUntil(() => State(form) == "Completed Successfully!"), State(form));
+                Assert.Equal(4, ListFiles(Path.Combine(folder, "disc.zip")).Count());
             }
         }
 
