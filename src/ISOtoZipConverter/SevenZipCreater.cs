@@ -67,7 +67,6 @@ namespace ISOtoZipConverter
                 // Disposing stream closes the file after a throw or a cancel too
                 using (stream)
                     szc.CompressDirectory(sourceFolder, stream);
-                stream.Close();
 
                 // A stopped run raises no Finished event.
                 if (!exiting) Finished(this, EventArgs.Empty);

@@ -101,7 +101,7 @@ namespace ISOtoZipConverter
                 // becomes "C:/src".
                 tarArchive.RootPath = sourceFolder.Replace('\\', '/');
 
-                // Disposing tarArchive writes what it still holds and the end of the archive
+                // Disposing tarArchive writes what it still holds and the end of the archive, then closes outStream
                 using (tarArchive)
                 {
                     // Each folder's files are written before its subfolders are pushed, and the
@@ -150,7 +150,6 @@ namespace ISOtoZipConverter
                         }
                     }
                 }
-                outStream.Close();
                 // Raise the finshed event when the function finshes
                 if (!exiting) Finished(this, EventArgs.Empty);
                 
