@@ -114,8 +114,6 @@ namespace ISOtoZipConverter
                         string[] files = Directory.GetFiles(currentFolder);
                         // Get folders in current folder
                         string[] folders = Directory.GetDirectories(currentFolder);
-                        // Buffer for while reading
-                        byte[] buffer = new byte[4096];
                         // Write every file in the source folder and the subfolders into the tar-file
                         foreach (var file in files)
                         {

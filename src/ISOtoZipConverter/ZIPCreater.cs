@@ -113,7 +113,6 @@ namespace ISOtoZipConverter
                                 using (FileStream fs = File.OpenRead(file))
                                 {
                                     int bytesRead;
-                                    bool whileflag;
                                     // While loop
                                     do
                                     {
@@ -124,9 +123,8 @@ namespace ISOtoZipConverter
                                         // Counts bytes read before compression, not the size of
                                         // the zip.
                                         bytesAdded += bytesRead;							// track progress -> fires event in main thread
-                                        whileflag = bytesRead > 0;
                                     }
-                                    while (whileflag);
+                                    while (bytesRead > 0);
                                 }
                             }
                             else

@@ -429,7 +429,6 @@ namespace ISOtoZipConverter
 			root.Tag=rootDir.FullName;
 			
 			string[] dirs=cdReader.GetDirectories(root.Tag.ToString());
-			TreeNode newNode;
 			string subDir;
 
 			for (int i=0;i<dirs.Length;i++)
@@ -438,13 +437,11 @@ namespace ISOtoZipConverter
 				// Image index 0 is the folder icon the constructor adds before any file icons.
 				TreeNode node = new TreeNode(Path.GetFileName(subDir),0,0);
 				node.Tag=subDir;
-				newNode=node;
 				// Each folder node gets one empty child so the tree draws an expand arrow before
 				// the folder's contents are read. BeforeExpand clears it and loads the real
 				// children.
-				TreeNode nextNode=new TreeNode("");
-				newNode.Nodes.Add(nextNode);
-				root.Nodes.Add(newNode);
+				node.Nodes.Add(new TreeNode(""));
+				root.Nodes.Add(node);
 			}
 
 			string[] fileNames=cdReader.GetFiles(root.Tag.ToString());
@@ -471,7 +468,6 @@ namespace ISOtoZipConverter
 				root.Nodes.Add(new TreeNode(displayName,iconIndex,iconIndex));
 			}
 			tvISOContents.Nodes.Add(root);
-			fileConnection.Close();
 		}
 		#endregion
 
@@ -488,17 +484,14 @@ namespace ISOtoZipConverter
 			DiscUtils.Iso9660.CDReader cdReader=new DiscUtils.Iso9660.CDReader(fileConnection,true);
 			
 			string[] dirs=cdReader.GetDirectories(newNode.Tag.ToString());
-			TreeNode Node;
 			string subDir;
 			for (int i=0;i<dirs.Length;i++)
 			{
 				subDir=dirs[i];
 				TreeNode node = new TreeNode(Path.GetFileName(subDir),0,0);
 				node.Tag=subDir;
-				Node=node;
-				TreeNode nextNode=new TreeNode("");
-				Node.Nodes.Add(nextNode);
-				newNode.Nodes.Add(Node);
+				node.Nodes.Add(new TreeNode(""));
+				newNode.Nodes.Add(node);
 			}
 
 			string[] fileNames=cdReader.GetFiles(newNode.Tag.ToString());
@@ -521,7 +514,6 @@ namespace ISOtoZipConverter
 				iconIndex=iconListManager.AddFileIcon(displayName);
 				newNode.Nodes.Add(new TreeNode(displayName,iconIndex,iconIndex));
 			}
-			fileConnection.Close();
 		}
 		#region ExtractingEventsHandlers
 		private void extractor_Finished(object sender, EventArgs e)
@@ -782,7 +774,6 @@ namespace ISOtoZipConverter
 			{
 				int count=1;
 				string fileNameBeforeCount=txtOutputFile.Text;
-				int lastIndexOfSlash=fileNameBeforeCount.LastIndexOf('\\');
 				int lastIndexOfExtensionStart=fileNameBeforeCount.LastIndexOf('.');
 				int lengthOfString=fileNameBeforeCount.Length;
 				string newFileName=fileNameBeforeCount;

@@ -79,8 +79,6 @@ namespace Etier.IconHelper
                 (uint)Marshal.SizeOf(shfi),
                 flags);
 
-            Icon.FromHandle(shfi.hIcon);	// Load the icon from an HICON handle
-
             // Now clone the icon, so that it can be successfully stored in an ImageList
             var icon = (Icon)Icon.FromHandle(shfi.hIcon).Clone();
 
