@@ -95,8 +95,8 @@ namespace ISOtoZipConverter
                 // Gzip and Bzip2 pack the tar through their compressor; None and Compress write it plain
                 if (method == Compression.Gzip) outStream = new GZipOutputStream(outStream);
                 else if (method == Compression.Bzip2) outStream = new BZip2OutputStream(outStream);
-                // A block factor of 20 gives records of 20 × 512 = 10240 bytes.
-                TarArchive tarArchive = TarArchive.CreateOutputTarArchive(outStream, 20);
+                // The default block factor of 20 gives records of 20 × 512 = 10240 bytes.
+                TarArchive tarArchive = TarArchive.CreateOutputTarArchive(outStream, TarBuffer.DefaultBlockFactor);
                 // RootPath is given with '/' separators, the form tar entry names use, so "C:\src"
                 // becomes "C:/src".
                 tarArchive.RootPath = sourceFolder.Replace('\\', '/');
