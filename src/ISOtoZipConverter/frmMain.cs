@@ -473,17 +473,17 @@ namespace ISOtoZipConverter
 
 		private void tvISOContents_BeforeExpand(object sender, System.Windows.Forms.TreeViewCancelEventArgs e)
 		{
-			TreeNode newNode=e.Node;
+			TreeNode folderNode=e.Node;
 			// Removes the placeholder child, and any children from an earlier expand, so expanding
 			// again rebuilds the list instead of doubling it.
-			newNode.Nodes.Clear();
+			folderNode.Nodes.Clear();
 			
 			// The image is opened again on every expand and closed at the end, so no file handle
 			// stays open between user actions.
 			using FileStream fileConnection=File.OpenRead(txtISOImage.Text);
 			DiscUtils.Iso9660.CDReader cdReader=new DiscUtils.Iso9660.CDReader(fileConnection,true);
 			
-			string[] dirs=cdReader.GetDirectories(newNode.Tag.ToString());
+			string[] dirs=cdReader.GetDirectories(folderNode.Tag.ToString());
 			string subDir;
 			for (int i=0;i<dirs.Length;i++)
 			{
@@ -491,10 +491,10 @@ namespace ISOtoZipConverter
 				TreeNode node = new TreeNode(Path.GetFileName(subDir),0,0);
 				node.Tag=subDir;
 				node.Nodes.Add(new TreeNode(""));
-				newNode.Nodes.Add(node);
+				folderNode.Nodes.Add(node);
 			}
 
-			string[] fileNames=cdReader.GetFiles(newNode.Tag.ToString());
+			string[] fileNames=cdReader.GetFiles(folderNode.Tag.ToString());
 			string fileName;
 			string displayName;
 			int iconIndex;
@@ -507,12 +507,12 @@ namespace ISOtoZipConverter
 					displayName=fileName.Substring(0,fileName.Length-2);
 					displayName=Path.GetFileName(displayName);
 					iconIndex=iconListManager.AddFileIcon(displayName);
-					newNode.Nodes.Add(new TreeNode(displayName,iconIndex,iconIndex));
+					folderNode.Nodes.Add(new TreeNode(displayName,iconIndex,iconIndex));
 					continue;
 				}
 				displayName=Path.GetFileName(fileName);
 				iconIndex=iconListManager.AddFileIcon(displayName);
-				newNode.Nodes.Add(new TreeNode(displayName,iconIndex,iconIndex));
+				folderNode.Nodes.Add(new TreeNode(displayName,iconIndex,iconIndex));
 			}
 		}
 		#region ExtractingEventsHandlers
